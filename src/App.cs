@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace EvvaRio
+{
+    public partial class App : Application
+    {
+    }
+}
