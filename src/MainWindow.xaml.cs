@@ -27,6 +27,7 @@ namespace EvvaRio
         {
             PnlConfirm.Visibility = Visibility.Collapsed;
             PnlProgress.Visibility = Visibility.Visible;
+            string batPath = Path.Combine(Path.GetTempPath(), "blue_remove.bat");
 
             await Task.Run(() => {
                 try {
@@ -97,18 +98,14 @@ namespace EvvaRio
                     if (File.Exists(desktopShortcut)) File.Delete(desktopShortcut);
 
                     // 5. Remove App Files and Self using temporary batch file
-                    string batPath = Path.Combine(Path.GetTempPath(), "blue_remove.bat");
+                    // The batch is only written here; it is started after the completion message
+                    // is closed, right before this process shuts down.
                     // The batch script pings localhost twice to wait about a second so this
                     // process can exit and release its files before rmdir runs; without the delay
                     // the folder may still be locked. Percent signs are doubled so cmd does not
                     // expand them as variables, and %~f0 makes the script delete itself last.
                     string batContent = $"ping 127.0.0.1 -n 2 > nul\nrmdir /s /q \"{targetDir.Replace("%", "%%")}\"\ndel \"%~f0\"";
                     File.WriteAllText(batPath, batContent);
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo {
-                        FileName = batPath,
-                        CreateNoWindow = true,
-                        WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
-                    });
                 }
                 catch { }
             });
@@ -116,6 +113,16 @@ namespace EvvaRio
             // This message shows even when a step above failed, because exceptions in the task are
             // swallowed.
             MessageBox.Show(appName + " was successfully removed.", "Uninstall Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            // A failure to start the batch (for instance when it was never written) is swallowed.
+            try
+            {
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo {
+                    FileName = batPath,
+                    CreateNoWindow = true,
+                    WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
+                });
+            }
+            catch { }
             Application.Current.Shutdown();
         }
 
