@@ -28,6 +28,7 @@ namespace EvvaRio
             PnlConfirm.Visibility = Visibility.Collapsed;
             PnlProgress.Visibility = Visibility.Visible;
             string batPath = Path.Combine(Path.GetTempPath(), "blue_remove.bat");
+            bool failed = false;
 
             await Task.Run(() => {
                 try {
@@ -104,20 +105,24 @@ namespace EvvaRio
                     // process can exit and release its files before rmdir runs; without the delay
                     // the folder may still be locked. Percent signs are doubled so cmd does not
                     // expand them as variables, and %~f0 makes the script delete itself last.
-                    string batContent = $"ping 127.0.0.1 -n 2 > nul\nrmdir /s /q \"{targetDir.Replace("%", "%%")}\"\ndel \"%~f0\"";
+                    // chcp 65001 makes cmd read the following lines as the UTF-8 that WriteAllText
+                    // writes, so a folder name with non-ASCII letters reaches rmdir unchanged.
+                    string batContent = $"chcp 65001 > nul\nping 127.0.0.1 -n 2 > nul\nrmdir /s /q \"{targetDir.Replace("%", "%%")}\"\ndel \"%~f0\"";
                     File.WriteAllText(batPath, batContent);
                 }
-                catch { }
+                catch { failed = true; }
             });
 
-            // This message shows even when a step above failed, because exceptions in the task are
-            // swallowed.
-            MessageBox.Show(appName + " was successfully removed.", "Uninstall Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            // A step that failed ends the task early, so the message then says the removal is incomplete.
+            MessageBox.Show(failed ? appName + " could not be completely removed." : appName + " was successfully removed.", "Uninstall Complete", MessageBoxButton.OK, failed ? MessageBoxImage.Warning : MessageBoxImage.Information);
             // A failure to start the batch (for instance when it was never written) is swallowed.
             try
             {
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo {
                     FileName = batPath,
+                    // The batch runs in the temp folder, since cmd cannot remove the folder it
+                    // stands in, and this process may have been started from the install folder.
+                    WorkingDirectory = Path.GetTempPath(),
                     CreateNoWindow = true,
                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
                 });
