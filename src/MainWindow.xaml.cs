@@ -12,7 +12,7 @@ namespace EvvaRio
     {
         private string appName = "Blue Screen Shooter";
         private string targetDir;
-        private string brfBase64 = "";
+        private string fileFormatsBase64 = "";
 
         public MainWindow()
         {
@@ -41,14 +41,14 @@ namespace EvvaRio
                     rootKey.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + appName, false);
 
                     // 2. Remove file associations
-                    if (!string.IsNullOrEmpty(brfBase64))
+                    if (!string.IsNullOrEmpty(fileFormatsBase64))
                     {
                         try
                         {
-                            // brfBase64 holds base64 UTF-8 JSON; an empty value skips association
+                            // fileFormatsBase64 holds base64 UTF-8 JSON; an empty value skips association
                             // cleanup entirely, and any decode or parse failure is swallowed so
                             // the remaining steps still run.
-                            var jsonBytes = Convert.FromBase64String(brfBase64);
+                            var jsonBytes = Convert.FromBase64String(fileFormatsBase64);
                             var jsonString = System.Text.Encoding.UTF8.GetString(jsonBytes);
                             using var doc = JsonDocument.Parse(jsonString);
                             if (doc.RootElement.TryGetProperty("file_formats", out var formats))
