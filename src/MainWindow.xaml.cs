@@ -66,13 +66,12 @@ namespace EvvaRio
                                             if (!extStr.StartsWith(".")) extStr = "." + extStr;
                                             
                                             // Delete extension key
-                                            string assocItemKey = appName + extStr;
                                             // The throwOnMissingSubKey flag is false, so a missing
                                             // key is not an error.
                                             rootKey.DeleteSubKeyTree(@"SOFTWARE\Classes\" + extStr, false);
 
                                             // Delete custom ProgID
-                                            rootKey.DeleteSubKeyTree(@"SOFTWARE\Classes\" + assocItemKey, false);
+                                            rootKey.DeleteSubKeyTree(@"SOFTWARE\Classes\" + appName + extStr, false);
                                         }
                                     }
                                 }
